@@ -15,6 +15,18 @@ public sealed class PatchUnavailableException : Exception
     }
 }
 
+/// <summary>
+/// Thrown when 7-Zip cannot list or extract an archive, or the archive holds an entry that would
+/// land outside the client root.
+/// </summary>
+public sealed class ArchiveExtractException : Exception
+{
+    public ArchiveExtractException(string message, Exception? inner = null)
+        : base(message, inner)
+    {
+    }
+}
+
 public sealed class HashMismatchException : Exception
 {
     public HashMismatchException(string message)

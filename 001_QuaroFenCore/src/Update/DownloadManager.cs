@@ -84,6 +84,7 @@ public sealed class DownloadManager
         var tempPath = destinationPath + ".download";
         PathGuard.EnsureNotReparse(tempPath);
         PathGuard.EnsureNotReparse(destinationPath + ".bak");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destinationPath))!);
 
         var existing = 0L;
         if (File.Exists(tempPath))

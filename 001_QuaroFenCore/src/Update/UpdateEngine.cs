@@ -37,7 +37,7 @@ public sealed class UpdateEngine
                     // The quick path trusts the cache only for non-critical files, and only when
                     // the cached hash still equals the manifest hash. Every other case rehashes
                     // the file from disk.
-                    bool fast=mode==CheckMode.Quick && !CriticalFilePolicy.IsCritical(f.Path) && _cache.TryGetValid(f.Path,fi.Length,fi.LastWriteTimeUtc,out var cached) && HashService.EqualsHex(cached,f.Sha256);
+                    string cached=""; bool fast=mode==CheckMode.Quick && !CriticalFilePolicy.IsCritical(f.Path) && _cache.TryGetValid(f.Path,fi.Length,fi.LastWriteTimeUtc,out cached) && HashService.EqualsHex(cached,f.Sha256);
                     // Refresh before caching so the stored size and write time match the file that
                     // was just hashed. Only matching hashes are cached, so a bad file is never
                     // remembered as good.
