@@ -155,7 +155,7 @@ public sealed class LauncherSession
         if (await TryApplyLauncherUpdateAsync())
             return;
 
-        await RunPipelineAsync(CheckMode.Normal, autoRepair: false);
+        await RunPipelineAsync(CheckMode.Quick, autoRepair: false);
     }
 
     private async Task<bool> TryApplyLauncherUpdateAsync()
@@ -223,9 +223,9 @@ public sealed class LauncherSession
     {
         // Repeated calls are no-ops once a guard exists. A disabled guard is logged only when the
         // config turns it off.
-        if (_guard != null || !_config.GuardEnabled)
+        if (_guard != null || !_config.Guard.Enabled)
         {
-            if (!_config.GuardEnabled)
+            if (!_config.Guard.Enabled)
                 _log.Info("[GUARD] disabled by launcher-config.json");
             return;
         }
@@ -334,11 +334,11 @@ public sealed class LauncherSession
         _log.Info($"[{tag}] {safe}");
     }
 
-    public Task CheckForUpdatesAsync() => RunPipelineAsync(CheckMode.Normal, autoRepair: true);
+    public Task CheckForUpdatesAsync() => RunPipelineAsync(CheckMode.Quick, autoRepair: true);
 
-    public Task RepairAsync() => RunPipelineAsync(CheckMode.Repair, autoRepair: true);
+    public Task RepairAsync() => RunPipelineAsync(CheckMode.Full, autoRepair: true);
 
-    public Task InstallGameAsync() => RunPipelineAsync(CheckMode.Repair, autoRepair: true);
+    public Task InstallGameAsync() => RunPipelineAsync(CheckMode.Full, autoRepair: true);
 
     public void Play()
     {
@@ -486,7 +486,7 @@ public sealed class LauncherSession
         // still allowed while the game runs.
         try
         {
-            if (_game.IsGameRunning() && (mode == CheckMode.Repair || autoRepair))
+            if (_game.IsGameRunning() && (mode == CheckMode.Full || autoRepair))
             {
                 Fail("FILE_LOCKED", "Please close Lineage II before repairing files.");
                 return;
@@ -522,7 +522,7 @@ public sealed class LauncherSession
             // Merge fills _remotePatchPaths with the paths that come from the remote manifest.
             // Later, broken files in that set are fetched one by one from the patch server, and
             // all others are taken from the base client archive.
-            _manifest = ManifestMerge.Merge(_inventory, remote, ref _remotePatchPaths);
+            _manifest = ManifestMerge.Merge(_inventory, remote, out _remotePatchPaths);
             _remote = remote;
             CapturePackage(_manifest);
 
@@ -605,10 +605,10 @@ public sealed class LauncherSession
         var incompleteInstall = _bootstrap.HasIncompleteInstall();
         var exeExists = File.Exists(GameLaunchTargets.ResolveExecutable(_clientRoot));
 
-        // The fast path applies only in Normal mode, so Repair and Install always run a full scan.
+        // The fast path applies only in Quick mode, so Repair and Install always run a full scan.
         // It skips hashing when the recorded fingerprint of the last applied remote manifest still
         // matches and the install is complete.
-        if (mode == CheckMode.Normal
+        if (mode == CheckMode.Quick
             && StartupFastPath.CanSkipFullScan(
                 installState.IsComplete,
                 incompleteInstall,
@@ -632,7 +632,7 @@ public sealed class LauncherSession
         // When the install is complete but the remote fingerprint changed, only the remote file
         // list is checked. Otherwise every startup would rehash the whole base client for a small
         // patch.
-        if (mode == CheckMode.Normal
+        if (mode == CheckMode.Quick
             && installState.IsComplete
             && exeExists
             && !incompleteInstall
@@ -683,10 +683,10 @@ public sealed class LauncherSession
             }
 
             await InstallBaseAsync(_manifest.BaseClient);
-            // After a base install the full manifest is rechecked in Repair mode, so files
+            // After a base install the full manifest is rechecked in Full mode, so files
             // replaced by the archive are verified before anything is marked ready.
             checks = _manifest.Files.Count > 0
-                ? await _engine.CheckAsync(_manifest, CheckMode.Repair, progress)
+                ? await _engine.CheckAsync(_manifest, CheckMode.Full, progress)
                 : new List<FileCheckResult>();
             broken = checks.Where(r => r.NeedsRepair).ToList();
         }
@@ -707,7 +707,7 @@ public sealed class LauncherSession
                 return;
             }
 
-            MarkReady(mode == CheckMode.Repair ? "Client files are up to date. No additional download required." : "READY TO PLAY", checks.Count);
+            MarkReady(mode == CheckMode.Full ? "Client files are up to date. No additional download required." : "READY TO PLAY", checks.Count);
             return;
         }
 
@@ -737,7 +737,7 @@ public sealed class LauncherSession
         DiskSpace.EnsureEnough(_clientRoot, _requiredDisk);
 
         _phase = "DOWNLOADING";
-        _statusText = mode == CheckMode.Repair ? "Repairing..." : "Updating...";
+        _statusText = mode == CheckMode.Full ? "Repairing..." : "Updating...";
         Push("DOWNLOAD_STARTED");
 
         if (repairList.Count > 0)
@@ -763,7 +763,7 @@ public sealed class LauncherSession
 
         // The verify pass rechecks the whole merged manifest, not just the repaired files.
         // Anything still broken fails the run instead of marking it ready.
-        var verify = await _engine.CheckAsync(_manifest, CheckMode.Repair, progress);
+        var verify = await _engine.CheckAsync(_manifest, CheckMode.Full, progress);
         var remainingBroken = verify.Count(v => v.NeedsRepair);
         if (remainingBroken == 0)
         {
@@ -777,7 +777,7 @@ public sealed class LauncherSession
                 return;
             }
 
-            MarkReady(mode == CheckMode.Repair ? "Client files are up to date. No additional download required." : "READY TO PLAY", verify.Count);
+            MarkReady(mode == CheckMode.Full ? "Client files are up to date. No additional download required." : "READY TO PLAY", verify.Count);
         }
         else
             Fail("DOWNLOAD_FAILED", $"{remainingBroken} files still need repair.");

@@ -204,7 +204,7 @@ public static class UpdateApply
         {
             try
             {
-                const string launcherExe = "SelreRexLauncher.exe";
+                const string launcherExe = "QuaroFen.exe";
                 var exePath = Path.Combine(directory, launcherExe);
                 if (!File.Exists(exePath))
                     return;

@@ -114,6 +114,10 @@ public sealed class LauncherConfig
     [JsonPropertyName("StatusApiUrl")]
     public string StatusApiUrl { get; set; } = "https://api.gameserver.example/api/v1/server/status";
 
+    /// <summary>Guard API base URL; empty means the launcher's own default.</summary>
+    [JsonPropertyName("GuardApiUrl")]
+    public string GuardApiUrl { get; set; } = "";
+
     [JsonPropertyName("GameExecutable")]
     public string GameExecutable { get; set; } = @"system\l2.exe";
 
@@ -125,19 +129,19 @@ public sealed class LauncherConfig
     public string ClientRoot { get; set; } = @"..\Game";
 
     [JsonPropertyName("WebsiteUrl")]
-    public string WebsiteUrl { get; set; } = "https://gameserver.example";
+    public string WebsiteUrl { get; set; } = "https://game.example";
 
     [JsonPropertyName("DiscordUrl")]
     public string DiscordUrl { get; set; } = "";
 
     [JsonPropertyName("RegisterUrl")]
-    public string RegisterUrl { get; set; } = "https://account.gameserver.example/register";
+    public string RegisterUrl { get; set; } = "https://account.game.example/register";
 
     [JsonPropertyName("AccountUrl")]
-    public string AccountUrl { get; set; } = "https://account.gameserver.example/";
+    public string AccountUrl { get; set; } = "https://account.game.example/";
 
     [JsonPropertyName("ForumUrl")]
-    public string ForumUrl { get; set; } = "https://forum.gameserver.example/";
+    public string ForumUrl { get; set; } = "https://forum.game.example/";
 
     [JsonPropertyName("NewsUrl")]
     public string NewsUrl { get; set; } = "";

@@ -14,7 +14,7 @@ public sealed class ServerStatusResult
 }
 public sealed class ServerStatusChecker
 {
-    public async Task<ServerStatusResult> GetAsync(LauncherConfig config, CancellationToken cancellationToken)
+    public async Task<ServerStatusResult> GetAsync(LauncherConfig config, CancellationToken cancellationToken = default)
     {
         // Every failure, whether disallowed URL, timeout, non-success status, bad JSON or a
         // missing "online" value, collapses to "unknown". Offline with no player count reports 0.

@@ -93,7 +93,7 @@ public sealed class BaseClientBootstrap
     /// unpacking, so a crash at either point leaves a status that HasIncompleteInstall reports.
     /// Complete is written only after extraction and seed restore.
     /// </summary>
-    public async Task InstallAsync(BaseClientPackage pkg, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken)
+    public async Task InstallAsync(BaseClientPackage pkg, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken = default)
     {
         UrlPolicy.EnsureAllowed(pkg.Url, "Base client");
         EnsureDiskSpace(pkg);
@@ -187,7 +187,7 @@ public sealed class BaseClientBootstrap
         BaseClientPackage pkg,
         IReadOnlyList<string> relativePaths,
         IProgress<UpdateProgress>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (relativePaths.Count == 0)
         {

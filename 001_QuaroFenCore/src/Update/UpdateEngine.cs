@@ -12,7 +12,7 @@ public sealed class UpdateEngine
     /// </summary>
     private readonly string _clientRoot; private readonly LauncherLog _log; private readonly DownloadManager _downloads; private readonly QuickCheckCache _cache;
     public UpdateEngine(string clientRoot, LauncherLog log, DownloadManager downloads) { _clientRoot=clientRoot; _log=log; _downloads=downloads; _cache=new(ResolveCachePath(clientRoot)); }
-    public async Task<List<FileCheckResult>> CheckAsync(ClientManifest manifest, CheckMode mode, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken)
+    public async Task<List<FileCheckResult>> CheckAsync(ClientManifest manifest, CheckMode mode, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken = default)
     {
         await _cache.LoadAsync();
         var results=new List<FileCheckResult>(manifest.Files.Count); int i=0;
@@ -51,7 +51,7 @@ public sealed class UpdateEngine
         }
         await _cache.SaveAsync(); return results;
     }
-    public async Task RepairAsync(IReadOnlyList<FileCheckResult> broken, Func<ManifestFileEntry,string> urlFor, int maxConcurrent, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken)
+    public async Task RepairAsync(IReadOnlyList<FileCheckResult> broken, Func<ManifestFileEntry,string> urlFor, int maxConcurrent, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken = default)
     {
         using var gate=new SemaphoreSlim(Math.Clamp(maxConcurrent,1,8));
         // Progress counts manifest sizes, so BytesDone may drift from real bytes when a download
