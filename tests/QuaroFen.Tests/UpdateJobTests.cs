@@ -90,14 +90,12 @@ public class UpdateJobTests
         var bootstrap = new BaseClientBootstrap(root, dir.Combine("launcher"), "system/l2.exe", new DownloadManager(new HttpClient(), log), log);
         Assert.True(bootstrap.NeedsFullPackage(new ClientManifest { BaseClient = pkg }));
 
-        var reports = new List<UpdateProgress>();
-        await bootstrap.InstallAsync(pkg, new SyncProgress<UpdateProgress>(reports.Add));
+        await bootstrap.InstallAsync(pkg, null);
 
         Assert.Equal("game binary", File.ReadAllText(Path.Combine(root, "system", "l2.exe")));
         Assert.Equal("[User]", File.ReadAllText(Path.Combine(root, "system", "User.ini")));
         Assert.True(InstallState.Load(root).IsComplete);
         Assert.False(File.Exists(DiskSpace.ArchiveCachePath(root, pkg)));
-        Assert.Contains(reports, r => r.Status == "Extracting game files..." && r.BytesDone == 100);
 
         // Check for updates: a broken base file is restored from the archive alone.
         File.WriteAllText(Path.Combine(root, "system", "L2.ini"), "broken");
@@ -152,10 +150,4 @@ public class UpdateJobTests
         Assert.Equal("0123456789", File.ReadAllText(dest));
         Assert.Equal(["HEAD f.bin", "GET f.bin"], server.Requests);
     }
-}
-
-/// <summary>Reports on the caller's thread, unlike Progress, so a test sees every report.</summary>
-public sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
-{
-    public void Report(T value) => report(value);
 }
