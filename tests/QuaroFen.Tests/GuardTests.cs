@@ -6,7 +6,7 @@ namespace QuaroFen.Tests;
 
 public class GuardTests
 {
-    private static async Task<(GuardStatus First, Task Loop, CancellationTokenSource Cts, LoopbackServer? Server)> StartAsync(
+    private static (GuardStatus First, Task Loop, CancellationTokenSource Cts, LoopbackServer? Server) Start(
         TempDir dir, Func<string, string, (int, string)>? api, string? baseUrl = null)
     {
         var server = api is null ? null : new LoopbackServer { Api = api };
@@ -25,7 +25,7 @@ public class GuardTests
     public async Task AllowedHeartbeatGivesTheActiveState()
     {
         using var dir = new TempDir();
-        var (status, loop, cts, server) = await StartAsync(dir, (path, body) =>
+        var (status, loop, cts, server) = Start(dir, (path, body) =>
         {
             var json = JsonNode.Parse(body)!;
             var ok = path == "api/v1/guard/heartbeat" && (string?)json["version"] == "1.0.6" && ((string?)json["machineId"])!.Length == 64;
@@ -43,7 +43,7 @@ public class GuardTests
     public async Task RefusedHeartbeatGivesTheBlockedStateWithTheServersDetail()
     {
         using var dir = new TempDir();
-        var (status, loop, cts, server) = await StartAsync(dir, (_, _) => (200, "{\"allowed\":false,\"detail\":\"fingerprint mismatch\"}"));
+        var (status, loop, cts, server) = Start(dir, (_, _) => (200, "{\"allowed\":false,\"detail\":\"fingerprint mismatch\"}"));
         using (server)
         {
             Assert.Equal(new GuardStatus(GuardState.Blocked, "fingerprint mismatch"), status);
@@ -56,14 +56,14 @@ public class GuardTests
     public async Task NoServerOrABadAnswerGivesOfflineAndTheLoopGoesOn()
     {
         using var dir = new TempDir();
-        var (status, loop, cts, _) = await StartAsync(dir, null, "http://127.0.0.1:1/api/v1/guard/");
+        var (status, loop, cts, _) = Start(dir, null, "http://127.0.0.1:1/api/v1/guard/");
         Assert.Equal(GuardState.Offline, status.State);
         await Task.Delay(200);
         Assert.False(loop.IsCompleted);
         cts.Cancel();
         await loop;
 
-        var (bad, badLoop, badCts, server) = await StartAsync(dir, (_, _) => (200, "not json"));
+        var (bad, badLoop, badCts, server) = Start(dir, (_, _) => (200, "not json"));
         using (server)
         {
             Assert.Equal(GuardState.Offline, bad.State);
