@@ -19,7 +19,7 @@ internal static class Program
         for (var i = 0; i < args.Length; i++)
         {
             if (args[i] == "--wait" && i + 1 < args.Length)
-                wait = int.Parse(args[++i]);
+                wait = int.TryParse(args[++i], out var pid) ? pid : -1;
             else if (args[i] == "--from" && i + 1 < args.Length)
                 from = args[++i];
             else if (args[i] == "--to" && i + 1 < args.Length)

@@ -41,6 +41,7 @@ public static class UpdateApply
 
         var rollback = Path.Combine(to, ".update-backup");
         var staging = Path.Combine(to, ".selrerex-staging");
+        var backedUp = false;
         try
         {
             WaitUntilUnlocked(to, 30_000);
@@ -51,9 +52,9 @@ public static class UpdateApply
             foreach (var source in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
             {
                 var rel = Path.GetRelativePath(from, source);
-                // Paths with ".." are skipped so no staged file can land outside the staging
-                // folder.
-                if (ShouldPreserve(rel) || rel.Contains("..", StringComparison.Ordinal))
+                // Paths with a ".." segment are skipped so no staged file can land outside the
+                // staging folder.
+                if (ShouldPreserve(rel) || rel.Split(Path.DirectorySeparatorChar).Contains(".."))
                     continue;
 
                 var stagedPath = Path.GetFullPath(Path.Combine(staging, rel));
@@ -73,6 +74,7 @@ public static class UpdateApply
                 Directory.Delete(rollback, true);
 
             Directory.CreateDirectory(rollback);
+            backedUp = true;
             foreach (var stagedPath in replacements)
             {
                 var rel = Path.GetRelativePath(staging, stagedPath);
@@ -120,8 +122,10 @@ public static class UpdateApply
         catch (Exception ex)
         {
             Console.Error.WriteLine(ex.Message);
-            // Restore copies backed-up files back but leaves files that the update newly added.
-            TryRestore(rollback, to, lockKey);
+            // Restore copies this run's backed-up files back but leaves files that the update newly
+            // added; a failure before the backup restores nothing.
+            if (backedUp)
+                TryRestore(rollback, to, lockKey);
             TryDeleteDirectory(staging);
             return 1;
         }
@@ -142,8 +146,16 @@ public static class UpdateApply
             if (!IsInside(dest, destRoot))
                 continue;
 
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            CopyWithRetry(source, dest);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                CopyWithRetry(source, dest);
+            }
+            catch (Exception ex)
+            {
+                // A file that still can't be restored is reported; the others are restored anyway.
+                Console.Error.WriteLine(ex.Message);
+            }
         }
     }
 
@@ -209,9 +221,9 @@ public static class UpdateApply
                 if (!File.Exists(exePath))
                     return;
 
-                // Opening for read with shared write only fails while another process holds the
-                // exe without sharing.
-                using var stream = new FileStream(exePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                // Opening without sharing fails while another process, such as the running
+                // launcher, still holds the exe open.
+                using var stream = new FileStream(exePath, FileMode.Open, FileAccess.Read, FileShare.None);
                 return;
             }
             catch (IOException)

@@ -43,6 +43,36 @@ public class CyroMexTests
         Assert.Equal("old launcher", File.ReadAllText(dir.Combine("to", "QuaroFen.exe")));
     }
 
+    [Fact]
+    public void AFailureBeforeTheBackupKeepsTheInstalledVersion()
+    {
+        using var dir = new TempDir();
+        dir.Write("to/QuaroFen.exe", "launcher 2");
+        dir.Write("to/.update-backup/QuaroFen.exe", "launcher 1");
+        // A file where the staging folder goes makes staging fail.
+        dir.Write("to/.selrerex-staging", "");
+        dir.Write("new/QuaroFen.exe", "launcher 3");
+
+        Assert.Equal(1, UpdateApply.Run(0, dir.Combine("new"), dir.Combine("to"), ""));
+
+        Assert.Equal("launcher 2", File.ReadAllText(dir.Combine("to", "QuaroFen.exe")));
+    }
+
+    [Fact]
+    public void RestoreGoesOnPastAFileThatCannotBeRestored()
+    {
+        using var dir = new TempDir();
+        dir.Write("backup/Ui", "old page");
+        dir.Write("backup/QuaroFen.exe", "old launcher");
+        // A folder where the backed-up file goes makes its restore fail.
+        dir.Write("to/Ui/index.html", "<html>");
+        dir.Write("to/QuaroFen.exe", "new launcher");
+
+        UpdateApply.TryRestore(dir.Combine("backup"), dir.Combine("to"), dir.Combine("to"));
+
+        Assert.Equal("old launcher", File.ReadAllText(dir.Combine("to", "QuaroFen.exe")));
+    }
+
     [Theory]
     [InlineData(2, "--from", "a")]
     [InlineData(1, "--wait", "0", "--from", "/no/such/folder", "--to", "/tmp", "--restart", "x")]

@@ -96,6 +96,8 @@ public class RulesTests
         var created = LauncherConfig.LoadFromDirectory(dir.Path);
         Assert.True(File.Exists(dir.Combine("launcher-config.json")));
         Assert.Equal("https://game.example", created.WebsiteUrl);
+        Assert.True(created.Guard.Enabled);
+        Assert.True(LauncherConfig.LoadFromDirectory(dir.Path).Guard.Enabled);
 
         var path = dir.Write("old/launcher-config.json", "{\"ClientRoot\":\"D:/Games/L2\",\"Custom\":1}");
         var old = LauncherConfig.Load(path);

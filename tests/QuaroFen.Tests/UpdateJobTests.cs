@@ -120,7 +120,7 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public async Task DownloadRefusesWrongHashAndWrongSizeAndKeepsNothing()
+    public async Task DownloadRefusesWrongHashAndWrongSizeAndKeepsNothingButTakesAnUnknownSize()
     {
         using var dir = new TempDir();
         using var server = new LoopbackServer();
@@ -132,6 +132,9 @@ public class UpdateJobTests
         await Assert.ThrowsAsync<HashMismatchException>(() => downloads.DownloadAndInstallAsync(server.BaseUrl + "f.bin", dest, new string('0', 64), 7, null, default));
         await Assert.ThrowsAsync<HashMismatchException>(() => downloads.DownloadAndInstallAsync(server.BaseUrl + "f.bin", dest, TestData.Sha(Encoding.UTF8.GetBytes("payload")), 3, null, default));
         Assert.Empty(Directory.GetFiles(dir.Path));
+
+        await downloads.DownloadAndInstallAsync(server.BaseUrl + "f.bin", dest, TestData.Sha(Encoding.UTF8.GetBytes("payload")), 0, null, default);
+        Assert.Equal("payload", File.ReadAllText(dest));
     }
 
     [Fact]

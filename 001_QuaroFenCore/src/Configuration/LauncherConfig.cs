@@ -27,13 +27,14 @@ public sealed class LauncherConfig
     }
 
     /// <summary>
-    /// A missing file is written out with the defaults and those defaults are returned.
+    /// A missing file is written out with the defaults, the production guard settings among them,
+    /// and those defaults are returned.
     /// </summary>
     public static LauncherConfig Load(string path)
     {
         if (!File.Exists(path))
         {
-            var created = new LauncherConfig();
+            var created = new LauncherConfig { Guard = ProductionGuard.Create() };
             Save(path, created);
             return created;
         }

@@ -59,7 +59,7 @@ public sealed class GameLauncher
         if (!string.IsNullOrWhiteSpace(start.Arguments))
             throw new InvalidOperationException("Game launch arguments are not allowed.");
 
-        var process = Process.Start(start);
+        using var process = Process.Start(start);
         // Process.Start can return null when the shell reuses an existing process, so the pid is
         // only logged if there is one.
         if (process != null)

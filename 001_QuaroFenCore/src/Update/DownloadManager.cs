@@ -122,7 +122,7 @@ public sealed class DownloadManager
         {
             response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         }
-        catch (TaskCanceledException ex)
+        catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
             throw new PatchUnavailableException("Patch download timed out.", ex);
         }
@@ -175,9 +175,9 @@ public sealed class DownloadManager
                 int read;
                 while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
                 {
-                    // Stops as soon as the stream goes past the declared size instead of filling
-                    // the disk.
-                    if (read > expectedSize - downloaded)
+                    // Stops as soon as the stream goes past a known declared size instead of
+                    // filling the disk.
+                    if (expectedSize > 0 && read > expectedSize - downloaded)
                     {
                         throw new HashMismatchException("Download exceeded its declared size.");
                     }
