@@ -358,8 +358,8 @@ public sealed class LauncherSession
                 return;
             }
 
-            var firstRelativeExeFound = GameLaunchTargets.ResolveExecutable(_clientRoot);
-            if (!File.Exists(firstRelativeExeFound))
+            var gameExe = GameLaunchTargets.ResolveExecutable(_clientRoot);
+            if (!File.Exists(gameExe))
             {
                 Fail("CLIENT_NOT_FOUND", "Game executable not found. Run Check Files.");
                 return;
@@ -370,9 +370,9 @@ public sealed class LauncherSession
             GameClientSeeds.RestoreMissing(_clientRoot, _exeDir, _log);
 
             _log.Info($"[PLAY] ClientRoot={Path.GetFullPath(_clientRoot)}");
-            _log.Info($"[PLAY] ExePath={firstRelativeExeFound}");
+            _log.Info($"[PLAY] ExePath={gameExe}");
             _log.Info($"[PLAY] WorkingDirectory={GameLaunchTargets.ResolveWorkingDirectory(_clientRoot)}");
-            _log.Info($"[PLAY] Exists={File.Exists(firstRelativeExeFound)}");
+            _log.Info($"[PLAY] Exists={File.Exists(gameExe)}");
             _game.Start();
             _detail = "Game started. Log in with your Lineage II account in the client.";
             Push("READY_TO_PLAY");
@@ -589,11 +589,11 @@ public sealed class LauncherSession
             // bundled inventory. The run then always ends in PATCH_UNAVAILABLE, because PLAY needs
             // a synced remote manifest.
             await InstallBaseAsync(_inventory.BaseClient);
-            Fail("PATCH_UNAVAILABLE", "Patch server unavailable. Please try again later.");
+            Fail("PATCH_UNAVAILABLE", UserMessages.PatchUnavailable);
             return;
         }
 
-        Fail("PATCH_UNAVAILABLE", "Patch server unavailable. Please try again later.");
+        Fail("PATCH_UNAVAILABLE", UserMessages.PatchUnavailable);
     }
 
     private async Task SyncFilesAsync(CheckMode mode, bool autoRepair)
@@ -934,8 +934,7 @@ public sealed class LauncherSession
 
     private void Push(string type)
     {
-        var msg = Snapshot(type);
-        _emit(msg);
+        _emit(Snapshot(type));
     }
 
     private UiMessage Snapshot(string type) => new()

@@ -1,10 +1,8 @@
-using System.Buffers;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using QuaroFen.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 

@@ -30,8 +30,8 @@ public static class UserMessages
                     return ("NO_INTERNET", "No internet connection.");
                 return ("PATCH_UNAVAILABLE", PatchUnavailable);
             }
-            case HttpRequestException http2:
-                if (http2.HttpRequestError == HttpRequestError.NameResolutionError)
+            case HttpRequestException httpError:
+                if (httpError.HttpRequestError == HttpRequestError.NameResolutionError)
                     return ("NO_INTERNET", "No internet connection.");
                 return ("PATCH_UNAVAILABLE", PatchUnavailable);
             // TaskCanceledException derives from OperationCanceledException, so both timeouts and
