@@ -20,7 +20,7 @@ public sealed class LauncherConfig
         var devPath = Path.Combine(exeDirectory, "launcher-config.dev.json");
         // A dev file in the same folder takes priority over launcher-config.json.
         var path = File.Exists(devPath) ? devPath : Path.Combine(exeDirectory, "launcher-config.json");
-        var cfg = File.Exists(devPath) ? Load(devPath) : Load(path);
+        var cfg = Load(path);
         if (!string.IsNullOrWhiteSpace(overrideRoot))
             cfg.ClientRoot = overrideRoot;
         return cfg;
@@ -80,7 +80,7 @@ public sealed class LauncherConfig
         {
             // Top-level JSON that is not an object makes EnumerateObject throw
             // InvalidOperationException, which this catch does not handle.
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             foreach (var prop in doc.RootElement.EnumerateObject())
             {
                 if (prop.Name.Equals("Guard", StringComparison.OrdinalIgnoreCase) &&
@@ -88,7 +88,7 @@ public sealed class LauncherConfig
                     return true;
             }
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
         }
         return false;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using QuaroFen.Core.Logging;
-using QuaroFen.Core.Security;
 
 namespace QuaroFen.Core.Game;
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using QuaroFen.Core.Net;
 
@@ -6,7 +5,7 @@ namespace QuaroFen.Core.Security;
 
 public static class MetadataSignature
 {
-    public static async Task VerifyAsync(HttpClient http, string metadataUrl, System.ReadOnlyMemory<byte> bytes, string publicKeyPem, CancellationToken cancellationToken)
+    public static async Task VerifyAsync(HttpClient http, string metadataUrl, ReadOnlyMemory<byte> bytes, string publicKeyPem, CancellationToken cancellationToken)
     {
         // An empty key turns verification off; the call returns without fetching anything.
         if (string.IsNullOrWhiteSpace(publicKeyPem)) return;

@@ -1,6 +1,4 @@
-using System.Net.Http.Headers;
 using QuaroFen.Core.Game;
-using QuaroFen.Core.Hashing;
 using QuaroFen.Core.Logging;
 using QuaroFen.Core.Manifest;
 using QuaroFen.Core.Net;
@@ -40,7 +38,7 @@ public sealed class BaseClientBootstrap
     public bool HasUsableExistingFiles(IReadOnlyList<FileCheckResult> check)
     {
         var gamePath = Path.Combine(_clientRoot, _gameExecutable);
-        if (System.IO.File.Exists(gamePath)) return true;
+        if (File.Exists(gamePath)) return true;
         return check.Any(c => c.Exists);
     }
 
@@ -60,7 +58,7 @@ public sealed class BaseClientBootstrap
         var state = InstallState.Load(_clientRoot);
         var gamePath = Path.Combine(_clientRoot, _gameExecutable);
 
-        if (state.IsComplete && System.IO.File.Exists(gamePath))
+        if (state.IsComplete && File.Exists(gamePath))
         {
             return false;
         }
@@ -70,7 +68,7 @@ public sealed class BaseClientBootstrap
             return false;
         }
 
-        if (!System.IO.File.Exists(gamePath))
+        if (!File.Exists(gamePath))
         {
             return true;
         }
@@ -206,7 +204,7 @@ public sealed class BaseClientBootstrap
 
         // A cached archive of exactly the expected size is reused without downloading again, and
         // its hash is not rechecked here.
-        if (!(System.IO.File.Exists(archivePath) && new FileInfo(archivePath).Length == pkg.SizeBytes))
+        if (!(File.Exists(archivePath) && new FileInfo(archivePath).Length == pkg.SizeBytes))
         {
             // Only the bytes still missing from a partial download plus the margin are required,
             // not the full package size.
@@ -260,9 +258,9 @@ public sealed class BaseClientBootstrap
     {
         try
         {
-            if (System.IO.File.Exists(path))
+            if (File.Exists(path))
             {
-                System.IO.File.Delete(path);
+                File.Delete(path);
             }
         }
         catch

@@ -108,8 +108,7 @@ public static class DiskSpace
 
     public static void EnsureEnough(string clientRoot, BaseClientPackage pkg)
     {
-        var required = RequiredBytes(pkg);
-        EnsureEnough(clientRoot, required);
+        EnsureEnough(clientRoot, RequiredBytes(pkg));
     }
 
     public static void EnsureEnough(string clientRoot, long requiredBytes)

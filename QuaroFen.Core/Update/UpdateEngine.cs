@@ -1,4 +1,3 @@
-using System.Buffers;
 using QuaroFen.Core.Hashing;
 using QuaroFen.Core.Logging;
 using QuaroFen.Core.Manifest;
@@ -41,7 +40,7 @@ public sealed class UpdateEngine
                     // Refresh before caching so the stored size and write time match the file that
                     // was just hashed. Only matching hashes are cached, so a bad file is never
                     // remembered as good.
-                    if(fast) {hashOk=true;actual=cached!;} else {actual=await HashService.ComputeSha256Async(dest,cancellationToken);hashOk=HashService.EqualsHex(actual,f.Sha256);if(hashOk){fi.Refresh();_cache.Put(f.Path,fi.Length,fi.LastWriteTimeUtc,actual);}}
+                    if(fast) {hashOk=true;actual=cached;} else {actual=await HashService.ComputeSha256Async(dest,cancellationToken);hashOk=HashService.EqualsHex(actual,f.Sha256);if(hashOk){fi.Refresh();_cache.Put(f.Path,fi.Length,fi.LastWriteTimeUtc,actual);}}
                 }
                 // A size mismatch skips hashing entirely, and the reason stays "size" even though
                 // HashMatches is false.
